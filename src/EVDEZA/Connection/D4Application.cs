@@ -8,7 +8,6 @@ using EVDEZA.Connection.Reflection;
 using System.Text;
 using SylaRio.InterProcessComm;
 using System.Diagnostics;
-using System.Windows.Interop;
 
 namespace EVDEZA.Connection
 {
@@ -601,8 +600,6 @@ namespace EVDEZA.Connection
         // Reflection Mode
         bool dynamicMode = false;
         object playerAssemblyEntryInstance = null;
-        System.Windows.Interop.HwndSourceParameters sourceParams;
-        System.Windows.Interop.HwndSource hwndSource = null;
         Type loadedAssemblyEntryType = null;
         Assembly loadedAssembly = null;
         IApplicationServerRest applicationServer = null;

@@ -175,7 +175,7 @@ namespace EVDEZA.Core.Application.Shell
             // enregistrement d'écouteur evenement pour la recupération des sorties ou d'erreurs
             impProc.ErrorDataReceived += new DataReceivedEventHandler(impProc_ErrorDataReceived);
             impProc.OutputDataReceived += new DataReceivedEventHandler(impProc_OutputDataReceived);
-            impProc.Start();
+            try { impProc.Start(); } catch { impProc = null; throw; } // a process that never started cannot be killed
             // Both streams are read asynchronously, so a full pipe buffer on either one cannot
             // block the child while this thread waits.
             impProc.BeginOutputReadLine();
@@ -268,17 +268,15 @@ namespace EVDEZA.Core.Application.Shell
                 // error traces and sets ContainErrors.
                 if (!impProc.HasExited)
                 {
+                    // report in data error (the name can no longer be read once the process is killed)
+                    string traceInfo = "EVDEZA process id=" + impProc.Id + " name=" + impProc.ProcessName + " Killed" + System.Environment.NewLine;
                     KillProcess(impProc.Id);
                     containErrors = true;
-                    // report in data error
-                    string traceInfo = "EVDEZA process id=" + impProc.Id + " name=" + impProc.ProcessName + " Killed" + System.Environment.NewLine;
                     errorTrace += traceInfo;
                     allErrorTrace += traceInfo;
                     System.Diagnostics.Trace.Write(traceInfo);
                 }
-                // Clearing the field turns later calls from thread exit or the finalizer into
-                // no-ops.
-                impProc = null;
+                // The field is left for ExecuteCmd, which reads the exit code and then clears it.
                 finish = true;
             }
         }

@@ -1,0 +1,10 @@
+namespace EVDEZA.Connection
+{
+    /// <summary>
+    /// The player as the manager and the native shell see it.
+    /// </summary>
+    public interface ID4Application
+    {
+        string DefaultApplicationType { get; set; }
+    }
+}

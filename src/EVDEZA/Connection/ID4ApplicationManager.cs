@@ -1,0 +1,9 @@
+namespace EVDEZA.Connection
+{
+    /// <summary>
+    /// The manager as the native shell sees it.
+    /// </summary>
+    public interface ID4ApplicationManager
+    {
+    }
+}

@@ -1,0 +1,12 @@
+namespace SylaRio.InterProcessComm
+{
+    public enum InterProcessConnectionState
+    {
+        NotSet,
+        Created,
+        ConnectedToClient,
+        ConnectedToServer,
+        Disconnected,
+        Closed
+    }
+}
