@@ -761,6 +761,9 @@ namespace EVDEZA.Connection
                                     {
                                         filedata.AddRange(split);
                                     }
+                                    // the line break before the next boundary belongs to the boundary
+                                    if (filedata.Count >= 2 && filedata[filedata.Count - 2] == '\r' && filedata[filedata.Count - 1] == '\n')
+                                        filedata.RemoveRange(filedata.Count - 2, 2);
                                     break;
                             }
                         }
