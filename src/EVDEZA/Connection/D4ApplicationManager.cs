@@ -313,6 +313,8 @@ namespace EVDEZA.Connection
                     Directory.Delete(assemblyPath, true);
                 }
                 Directory.CreateDirectory(assemblyPath);
+                // The wiped folder no longer holds what was installed there.
+                installedAssembly.Remove(token.OperationAssembly);
 
                 //save file
                 if (!installedAssembly.ContainsKey(token.OperationAssembly) && installAssemblyCallBack != null)

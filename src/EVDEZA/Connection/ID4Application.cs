@@ -6,5 +6,6 @@ namespace EVDEZA.Connection
     public interface ID4Application
     {
         string DefaultApplicationType { get; set; }
+        int ExecuteUrlRequest(ref RestToken httpToken);
     }
 }
