@@ -45,7 +45,9 @@ namespace Shell
                     new D4Application().InitRestApplication(args[1]);
                     break;
                 case "-rest":
-                    Console.WriteLine("plug-in -rest: CallService returned " + new D4Application().CallService(args[1], args[2], args[3]));
+                    int result = new D4Application().CallService(args[1], args[2], args[3]);
+                    AppDomain.CurrentDomain.SetData("-rest", result);
+                    Console.WriteLine("plug-in -rest: CallService returned " + result);
                     break;
                 case "-hook":
                     AppDomain.CurrentDomain.SetData("-hook", args[1]);
