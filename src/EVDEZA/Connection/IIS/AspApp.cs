@@ -89,6 +89,16 @@ namespace EVDEZA.Connection.IIS
                 {
                     var restToken = new RestToken(httpContext);
                     dotNetPlayerDomain.ExecuteUrlRequest(ref restToken);
+                    // The server's answer becomes the HTTP response; the Content-type header sets its content type.
+                    httpContext.Response.StatusCode = restToken.ResponseStatusCode;
+                    foreach (string header in restToken.ResponseHeadersKeys)
+                    {
+                        httpContext.Response.AppendHeader(header, restToken.GetResponseHeaders(header));
+                    }
+                    if (restToken.ResponseContent != null)
+                    {
+                        httpContext.Response.BinaryWrite(restToken.ResponseContent);
+                    }
                 }
             }
             catch (Exception ex)
