@@ -1,3 +1,5 @@
+// Stand-in for the native shell that calls D4ApplicationManager (there is no COM here), and the plug-in
+// that it opens: one exe that carries the player, the App server and this file.
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
