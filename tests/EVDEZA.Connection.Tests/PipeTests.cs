@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Threading;
 using EVDEZA.Connection;
 using ServerHandler;
 using SylaRio.NamedPipes;
@@ -38,7 +39,6 @@ namespace EVDEZA.Connection.Tests
         }
     }
 
-    [Collection("Pipes")]
     public class PipeTests
     {
         private static string NewPipeName()
@@ -121,6 +121,26 @@ namespace EVDEZA.Connection.Tests
             NamedPipeIOException ex = Assert.Throws<NamedPipeIOException>(() => new ClientPipeConnection(NewPipeName()).Connect());
             Assert.False(ex.IsServerAvailable);
             Assert.Equal(NativeMethods.ERROR_FILE_NOT_FOUND, ex.ErrorCode);
+        }
+
+        [Fact]
+        public void MessageLongerThanMaxReadBytes_IsRefused()
+        {
+            string pipeName = NewPipeName();
+            ServerPipeConnection server = new ServerPipeConnection(pipeName, 512, 512, 4);
+            Thread accept = new Thread(server.Connect);
+            accept.Start();
+            ClientPipeConnection client = new ClientPipeConnection(pipeName);
+            client.Connect();
+            accept.Join();
+
+            client.WriteBytes(new byte[4]);
+            client.WriteBytes(new byte[5]);
+
+            Assert.Equal(4, server.ReadBytes().Length);
+            Assert.Throws<NamedPipeIOException>(() => server.ReadBytes());
+            client.Close();
+            server.Close();
         }
 
         [Fact]
