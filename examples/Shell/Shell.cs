@@ -63,7 +63,7 @@ namespace Shell
         /// </summary>
         public static unsafe int* CopyToLowMemory(byte[] bytes)
         {
-            IntPtr address = mmap(new IntPtr(Interlocked.Add(ref nextLowAddress, 0x4000000)), new UIntPtr((uint)bytes.Length), 3, 0x22, -1, IntPtr.Zero);
+            IntPtr address = mmap(new IntPtr(Interlocked.Add(ref nextLowAddress, 0x1000000)), new UIntPtr((uint)bytes.Length), 3, 0x22, -1, IntPtr.Zero);
             if (address.ToInt64() <= 0 || address.ToInt64() >= int.MaxValue)
             {
                 throw new OutOfMemoryException("No memory below 2 GiB.");

@@ -98,7 +98,7 @@ namespace PipeServer
             if (listening)
             {
                 listening = false;
-                foreach (ServerPipeConnection listener in listeners)
+                for (int i = 0; i < listeners.Count; i++)
                 {
                     ClientPipeConnection release = new ClientPipeConnection(pipeName);
                     if (release.TryConnect())
