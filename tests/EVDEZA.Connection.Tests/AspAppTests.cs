@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -9,6 +10,30 @@ using Xunit;
 
 namespace EVDEZA.Connection.Tests
 {
+    /// <summary>
+    /// A server that the test puts in the site's bin as an .exe, which is searched before App.dll: it
+    /// answers "Zipped" compressed and hands every other request to App's server.
+    /// </summary>
+    public class ZippedApplicationServer : IApplicationServerRest
+    {
+        public static ZippedApplicationServer Singleton { get; } = new ZippedApplicationServer();
+
+        public void InitRestApplication(string pipeName) { }
+
+        public int ExecuteUrlRequest(ref RestToken restToken)
+        {
+            if (restToken.OperationName != "Zipped")
+            {
+                return App.AppServer.Singleton.ExecuteUrlRequest(ref restToken);
+            }
+            restToken.ResponseContentCompressed = true;
+            restToken.SetResponseContent("hello zipped");
+            return 0;
+        }
+
+        public void Close() { }
+    }
+
     /// <summary>
     /// AspApp in Mono's ASP.NET: the site that examples/Site/run-site.sh starts (fastcgi-mono-server4
     /// behind nginx), with the App server in its bin folder.
@@ -52,6 +77,8 @@ namespace EVDEZA.Connection.Tests
             start.EnvironmentVariables["SITE_PORT"] = new Uri(url).Port.ToString();
             start.EnvironmentVariables["SITE_FASTCGI_PORT"] = FreePort().ToString();
             start.EnvironmentVariables["SITE_DIR"] = site;
+            Directory.CreateDirectory(Path.Combine(site, "bin"));
+            File.Copy(typeof(ZippedApplicationServer).Assembly.Location, Path.Combine(site, "bin", "Zipped.exe"));
             Process server = Process.Start(start);
             try
             {
@@ -67,6 +94,12 @@ namespace EVDEZA.Connection.Tests
                 Assert.Equal("text/plain; charset=UTF-8", contentType);
                 Assert.EndsWith("type=Schema2 name=Other params=x", Send(url + "/App/ROH", "request=operation%3DSchema2*Other%26dddd0%3Dx", out contentType));
                 Assert.EndsWith("type=WebSchema name=MyTable params=", Send(url + "/ROH?operation=MyTable", null, out contentType));
+
+                using (WebResponse zipped = WebRequest.Create(url + "/App/ROH?operation=Schema1*Zipped").GetResponse())
+                {
+                    Assert.Equal("gzip", zipped.Headers["Content-Encoding"]);
+                    Assert.Equal("hello zipped", new StreamReader(new GZipStream(zipped.GetResponseStream(), CompressionMode.Decompress)).ReadToEnd());
+                }
             }
             finally
             {

@@ -82,6 +82,25 @@ namespace Shell.Tests
         }
 
         [Fact]
+        public void OpenApplicationFrom_WithoutAName_GivesBackTheApplicationOpenedFromThatPath()
+        {
+            D4ApplicationManager manager = new D4ApplicationManager();
+            ID4Application first = manager.OpenApplicationFrom(Native("<application type=\"T1\">" + ShellPath + "</application>"), null, null);
+            try
+            {
+                Assert.Same(first, manager.OpenApplicationFrom(Native("<application type=\"T1\">" + ShellPath + "</application>"), null, null));
+                Assert.Equal(new[] { ShellPath.ToUpper() }, manager.GetLoadedApplicationNames());
+                RestToken token = new RestToken(Program.DefaultUrl, null);
+                Assert.Equal(0, first.ExecuteUrlRequest(ref token));
+                Assert.Contains("type=Schema1 name=MyTable params=7", Text(token.ResponseContent));
+            }
+            finally
+            {
+                manager.CloseAllApplications();
+            }
+        }
+
+        [Fact]
         public void CallServicePipe_InstallsThePlugInAndAsksItsPipeServer()
         {
             D4ApplicationManager manager = new D4ApplicationManager();

@@ -660,9 +660,9 @@ namespace EVDEZA.Connection
             if (string.IsNullOrEmpty(applicationName))
             {
                 applicationName = assemblyFileName;
-                if (dotNetPlayerApplicationDictionary.ContainsKey(applicationName))
+                if (dotNetPlayerApplicationDictionary.ContainsKey(applicationName.ToUpper()))
                 {
-                    return (ID4Application)dotNetPlayerApplicationDictionary[applicationName].playerDomain;
+                    return (ID4Application)dotNetPlayerApplicationDictionary[applicationName.ToUpper()].playerDomain;
                 }
             }
 

@@ -95,6 +95,11 @@ namespace EVDEZA.Connection.IIS
                     {
                         httpContext.Response.AppendHeader(header, restToken.GetResponseHeaders(header));
                     }
+                    // The Content-Encoding header that the flag added goes with gzip content, as on the pipe.
+                    if (restToken.ResponseContentCompressed)
+                    {
+                        httpContext.Response.Filter = new System.IO.Compression.GZipStream(httpContext.Response.Filter, System.IO.Compression.CompressionMode.Compress);
+                    }
                     if (restToken.ResponseContent != null)
                     {
                         httpContext.Response.BinaryWrite(restToken.ResponseContent);
