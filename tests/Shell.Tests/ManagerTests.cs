@@ -85,10 +85,11 @@ namespace Shell.Tests
         public void OpenApplicationFrom_WithoutAName_GivesBackTheApplicationOpenedFromThatPath()
         {
             D4ApplicationManager manager = new D4ApplicationManager();
-            ID4Application first = manager.OpenApplicationFrom(Native("<application type=\"T1\">" + ShellPath + "</application>"), null, null);
+            void* config = Native("<application type=\"T1\">" + ShellPath + "</application>");
+            ID4Application first = manager.OpenApplicationFrom(config, null, null);
             try
             {
-                Assert.Same(first, manager.OpenApplicationFrom(Native("<application type=\"T1\">" + ShellPath + "</application>"), null, null));
+                Assert.Same(first, manager.OpenApplicationFrom(config, null, null));
                 Assert.Equal(new[] { ShellPath.ToUpper() }, manager.GetLoadedApplicationNames());
                 RestToken token = new RestToken(Program.DefaultUrl, null);
                 Assert.Equal(0, first.ExecuteUrlRequest(ref token));
