@@ -59,7 +59,7 @@ namespace Shell
         }
 
         /// <summary>
-        /// Copies bytes into memory below 2 GiB, as a native shell hands them to the library.
+        /// Copies bytes into memory below 2 GiB, for the player's methods that take an address as int.
         /// </summary>
         public static unsafe int* CopyToLowMemory(byte[] bytes)
         {
@@ -73,6 +73,16 @@ namespace Shell
         }
 
         /// <summary>
+        /// Copies bytes into native memory wherever it lies, as a 64-bit native shell hands them to the manager.
+        /// </summary>
+        public static unsafe int* CopyToMemory(byte[] bytes)
+        {
+            IntPtr address = Marshal.AllocHGlobal(bytes.Length);
+            Marshal.Copy(bytes, 0, address, bytes.Length);
+            return (int*)address;
+        }
+
+        /// <summary>
         /// The install callback hands this program's own bytes to InstallAssembly.
         /// </summary>
         public static unsafe void SetInstallAssemblyCallBack(ID4ApplicationManager manager)
@@ -80,7 +90,7 @@ namespace Shell
             installAssemblyCallBack = assemblyName =>
             {
                 byte[] self = File.ReadAllBytes(typeof(Program).Assembly.Location);
-                manager.InstallAssembly(Marshal.PtrToStringUni(new IntPtr(assemblyName)), CopyToLowMemory(self), self.Length);
+                manager.InstallAssembly(Marshal.PtrToStringUni(new IntPtr(assemblyName)), CopyToMemory(self), self.Length);
             };
             manager.SetInstallAssemblyCallBack(Marshal.GetFunctionPointerForDelegate(installAssemblyCallBack));
         }
@@ -125,7 +135,7 @@ namespace Shell
             string shellPath = typeof(Program).Assembly.Location;
             byte[] self = File.ReadAllBytes(shellPath);
             IntPtr config = Marshal.StringToCoTaskMemUni("<application domainName=\"ShellApp\" assemblyName=\"Shell.exe\"/>");
-            void* opened = manager.OpenApplication(config.ToPointer(), CopyToLowMemory(self), self.Length, (void*)0x1A2B);
+            void* opened = manager.OpenApplication(config.ToPointer(), CopyToMemory(self), self.Length, (void*)0x1A2B);
             string domainName = Marshal.PtrToStringUni(new IntPtr(opened));
             Console.WriteLine("OpenApplication: " + domainName);
 

@@ -45,7 +45,7 @@ namespace Shell.Tests
         {
             D4ApplicationManager manager = new D4ApplicationManager();
             byte[] shell = File.ReadAllBytes(ShellPath);
-            void* opened = manager.OpenApplication(Native("<application domainName=\"Opened\" assemblyName=\"Shell.exe\"/>"), Program.CopyToLowMemory(shell), shell.Length, (void*)0x1A2B);
+            void* opened = manager.OpenApplication(Native("<application domainName=\"Opened\" assemblyName=\"Shell.exe\"/>"), Program.CopyToMemory(shell), shell.Length, (void*)0x1A2B);
             string domainName = Marshal.PtrToStringUni(new IntPtr(opened));
             try
             {
@@ -90,6 +90,7 @@ namespace Shell.Tests
             try
             {
                 Assert.Same(first, manager.OpenApplicationFrom(config, null, null));
+                Assert.Same(first, manager.GetRegisteredApplicationDomain(ShellPath));
                 Assert.Equal(new[] { ShellPath.ToUpper() }, manager.GetLoadedApplicationNames());
                 RestToken token = new RestToken(Program.DefaultUrl, null);
                 Assert.Equal(0, first.ExecuteUrlRequest(ref token));
@@ -121,6 +122,12 @@ namespace Shell.Tests
             Assert.Equal(content.Length, length);
             Assert.Contains("Value=\"text/plain; charset=UTF-8\"", headers);
             manager.CloseApplication(manager.GetRegisteredSystemDomain("Shell.exe"));
+
+            // Without the install callback the plug-in cannot start, and nothing stays registered.
+            D4ApplicationManager uninstalled = new D4ApplicationManager();
+            uninstalled.CallServicePipe(false, "http://localhost/App/ROH?operation=A*B&assembly=Missing", "", "", out status, out headers, out content, out length);
+            Assert.Equal(404, status);
+            Assert.Empty(uninstalled.GetLoadedApplicationNames());
         }
 
         [Fact]
@@ -155,6 +162,10 @@ namespace Shell.Tests
             Assert.Equal(200, status);
             int processId = int.Parse(Regex.Match(Text(content), "of process (\\d+): type=Schema1 name=MyTable").Groups[1].Value);
             Assert.NotEqual(Process.GetCurrentProcess().Id, processId);
+            // The process holds the name, and it has no domain for the in-domain calls.
+            manager.CallService(Program.DefaultUrl, "", "");
+            manager.CallServicePipe(false, Program.DefaultUrl, "", "", out status, out headers, out content, out length);
+            Assert.Equal(404, status);
             Thread processThread = manager.GetRegisteredProcess("Shell.exe");
             processThread.Interrupt();
             Assert.True(processThread.Join(10000));

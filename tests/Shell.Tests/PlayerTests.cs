@@ -75,6 +75,14 @@ namespace Shell.Tests
             RestToken service = new RestToken(Program.DefaultUrl, null);
             Assert.Equal(0, player.ExecuteService(service));
             Assert.Null(service.ResponseContent);
+
+            // A server found before the switch stays the typed one, and requests still reach it.
+            D4Application typed = new D4Application();
+            typed.ExecuteService(new RestToken(Program.DefaultUrl, null));
+            typed.LoadAssembly((int)Program.CopyToLowMemory(Shell), Shell.Length, 0, "Any.dll", true, string.Empty);
+            RestToken afterSwitch = new RestToken(Program.DefaultUrl, null);
+            Assert.Equal(0, typed.ExecuteUrlRequest(ref afterSwitch));
+            Assert.Contains("type=Schema1", ManagerTests.Text(afterSwitch.ResponseContent));
         }
 
         [Fact]

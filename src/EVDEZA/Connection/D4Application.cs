@@ -403,14 +403,14 @@ namespace EVDEZA.Connection
         /// <returns>An integer (0 is used for OK).</returns>
         public int ExecuteUrlRequest(ref RestToken httpToken)
         {
-            // Returns -1 when no server is found. In dynamic mode the call goes by name, and
-            // changes to the token's members are visible. A token replaced by the callee is not
+            // Returns -1 when no server is found. A server found in dynamic mode is called by name,
+            // and changes to the token's members are visible. A token replaced by the callee is not
             // copied back into httpToken.
             int result = -1;
             InitApplicationServer();
             if (applicationServer != null || applicationServerObject != null)
             {
-                if (dynamicMode)
+                if (applicationServerObject != null)
                 {
                     object[] parameters = new object[] { httpToken };
                     result = (int)(applicationServerObject.GetType().InvokeMember("ExecuteUrlRequest", BindingFlags.Instance | BindingFlags.Public | BindingFlags.InvokeMethod, null, applicationServerObject, parameters));
@@ -448,10 +448,10 @@ namespace EVDEZA.Connection
                 try
                 {
 
-                    FileStream fileStream = new FileStream(assemblyLocation, FileMode.Create);
-                    fileStream.Write(rawAssembly, 0, rawAssemblyPtrLength);
-                    fileStream.Close();
-                    fileStream.Dispose();
+                    using (FileStream fileStream = new FileStream(assemblyLocation, FileMode.Create))
+                    {
+                        fileStream.Write(rawAssembly, 0, rawAssemblyPtrLength);
+                    }
                     result = assemblyLocation;
                 }
                 catch (Exception)
@@ -503,7 +503,7 @@ namespace EVDEZA.Connection
                 string xmlReferenceName = string.Empty;
                 if (xmlReader.Read())
                 {
-                    if (xmlReader.Name.ToUpper() == "APPLICATION")
+                    if (xmlReader.Name.ToUpperInvariant() == "APPLICATION")
                     {
                         if (xmlReader.MoveToAttribute("databaseConnectionString"))
                         {
@@ -551,7 +551,9 @@ namespace EVDEZA.Connection
             // Always returns 0. Load failures surface as exceptions.
             short result = 0;
             savedAssemblyLocation = assemblyLocation;
-            loadedAssembly = Assembly.LoadFrom(savedAssemblyLocation);
+            // An assembly that is deleted afterwards is loaded from its bytes, which leaves the file
+            // unlocked.
+            loadedAssembly = deleteAssembly ? Assembly.Load(File.ReadAllBytes(savedAssemblyLocation)) : Assembly.LoadFrom(savedAssemblyLocation);
             if (deleteAssembly)
             {
                 File.Delete(savedAssemblyLocation);

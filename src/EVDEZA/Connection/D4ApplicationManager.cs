@@ -213,7 +213,8 @@ namespace EVDEZA.Connection
             RestToken token = new RestToken(serviceUrl, serviceBody);
             object app = OpenApplication(token, false);
 
-            if (app != null)
+            // A process registered under the same name has no domain to run in.
+            if (app != null && GetRegisteredSystemDomain(token.OperationAssembly) != null)
             {
                 AppDomain appDomain = GetRegisteredSystemDomain(token.OperationAssembly);
 
@@ -237,7 +238,7 @@ namespace EVDEZA.Connection
                 RestToken token = new RestToken(serviceUrl, serviceBody);
                 object app = OpenApplication(token, true);
 
-                if (app != null)
+                if (app != null && GetRegisteredSystemDomain(token.OperationAssembly) != null)
                 {
                     AppDomain appDomain = GetRegisteredSystemDomain(token.OperationAssembly);
                     // The pipe name is the domain's ApplicationName, the same name passed to the
@@ -299,7 +300,7 @@ namespace EVDEZA.Connection
 
         /// <summary>
         /// The order matters: the folder is wiped and recreated before the install callback runs,
-        /// so files written by the callback survive. Any failure returns null.
+        /// so files written by the callback survive. Any failure is passed on to the caller.
         /// </summary>
         private unsafe AppDomainSetup SetupAppDomain(RestToken token)
         {
@@ -338,7 +339,7 @@ namespace EVDEZA.Connection
             }
             catch (Exception)
             {
-                
+                throw;
             }
 
             return setup;
@@ -352,7 +353,7 @@ namespace EVDEZA.Connection
             if (new IntPtr(assemblyPtr) != IntPtr.Zero && assemblyLength > 0)
             {
                 string assemblyFileName = GetAssemblyFullFileName(assemblyName);
-                SaveAssembly((int)assemblyPtr, assemblyLength, assemblyFileName);
+                SaveAssembly(assemblyPtr, assemblyLength, assemblyFileName);
                 installedAssembly.Add(assemblyName, assemblyFileName);
             }
         }
@@ -397,9 +398,9 @@ namespace EVDEZA.Connection
                 }
                 catch (Exception)
                 {
-                    // Undoes any registration made above. A null result tells callers nothing is
-                    // running.
-                    CloseApplication(token.OperationAssembly);
+                    // Undoes any registration made above, under the domain's name; the domain is
+                    // unloaded below. A null result tells callers nothing is running.
+                    dotNetPlayerApplicationDictionary.Remove(GetApplicationDomainName(token.OperationAssembly));
                     CloseDotNetPlayerDomain(app, appDomain);
                     result = null;
                 }
@@ -481,7 +482,7 @@ namespace EVDEZA.Connection
 
             // Only the first node is inspected, so a leading XML declaration or comment means no
             // attributes are read.
-            if (xmlReader.Read() && xmlReader.Name.ToUpper() == "APPLICATION")
+            if (xmlReader.Read() && xmlReader.Name.ToUpperInvariant() == "APPLICATION")
             {
                 if (xmlReader.MoveToAttribute("domainName"))
                 {
@@ -538,7 +539,7 @@ namespace EVDEZA.Connection
                     //create directory
                     Directory.CreateDirectory(assemblyFileDir);
                     // Save failures are swallowed and domain creation still goes ahead.
-                    SaveAssembly((int)rawAssemblyPtr, rawAssemblyPtrLength, assemblyFullLocationName);
+                    SaveAssembly(rawAssemblyPtr, rawAssemblyPtrLength, assemblyFullLocationName);
                 }
                 catch (Exception) { }
 
@@ -558,6 +559,7 @@ namespace EVDEZA.Connection
                 appDomain = AppDomain.CreateDomain(domainName, null, setup);
                 appDomain.InitializeLifetimeService();
 
+                AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(OpenApplication_AssemblyResolve);
                 AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(OpenApplication_AssemblyResolve);
 
                 // The plugin assembly must contain a type with the full name of D4Application.
@@ -601,7 +603,7 @@ namespace EVDEZA.Connection
         /// Copies the native bytes and writes them, truncating any existing file. Returns the file
         /// name, or empty when writing fails. Errors from the copy are not caught here.
         /// </summary>
-        private string SaveAssembly(int rawAssemblyPtr, int rawAssemblyPtrLength, string assemblyFileName)
+        private unsafe string SaveAssembly(void* rawAssemblyPtr, int rawAssemblyPtrLength, string assemblyFileName)
         {
             string result = string.Empty;
 
@@ -614,10 +616,10 @@ namespace EVDEZA.Connection
             {
                 try
                 {
-                    FileStream fs = new FileStream(assemblyFileName, FileMode.Create);
-                    fs.Write(rawAssembly, 0, rawAssemblyPtrLength);
-                    fs.Close();
-                    fs.Dispose();
+                    using (FileStream fs = new FileStream(assemblyFileName, FileMode.Create))
+                    {
+                        fs.Write(rawAssembly, 0, rawAssemblyPtrLength);
+                    }
 
                     result = assemblyFileName;
                 }
@@ -647,7 +649,7 @@ namespace EVDEZA.Connection
             XmlReader xmlReader = XmlReader.Create(ms);
             string applicationType = string.Empty;
 
-            if (xmlReader.Read() && xmlReader.Name.ToUpper() == "APPLICATION")
+            if (xmlReader.Read() && xmlReader.Name.ToUpperInvariant() == "APPLICATION")
             {
                 applicationType = xmlReader.GetAttribute("type");
                 xmlReader.Read();
@@ -718,6 +720,7 @@ namespace EVDEZA.Connection
                     appDomain = AppDomain.CreateDomain(applicationName, null, setup);
                     appDomain.InitializeLifetimeService();
 
+                    AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(OpenApplication_AssemblyResolve);
                     AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(OpenApplication_AssemblyResolve);
 
                     string netPlayerName = Path.GetFileNameWithoutExtension(netPlayerAssemblyLocation);
@@ -825,9 +828,9 @@ namespace EVDEZA.Connection
         {
             object result = null;
 
-            // The lookup key drops the extension and upper-cases, so "foo.exe" and "FOO" find the
-            // same entry.
-            applicationName = GetApplicationDomainName(applicationName);
+            // A name registered as given (a path, or a name with dots) is found as it is; otherwise the
+            // lookup key drops the extension and upper-cases, so "foo.exe" and "FOO" find the same entry.
+            applicationName = dotNetPlayerApplicationDictionary.ContainsKey(applicationName.ToUpper()) ? applicationName.ToUpper() : GetApplicationDomainName(applicationName);
 
             if (dotNetPlayerApplicationDictionary.ContainsKey(applicationName))
             {
@@ -842,7 +845,7 @@ namespace EVDEZA.Connection
         {
             Thread result = null;
 
-            applicationName = GetApplicationDomainName(applicationName);
+            applicationName = dotNetPlayerApplicationDictionary.ContainsKey(applicationName.ToUpper()) ? applicationName.ToUpper() : GetApplicationDomainName(applicationName);
 
             if (dotNetPlayerApplicationDictionary.ContainsKey(applicationName))
             {
@@ -857,7 +860,7 @@ namespace EVDEZA.Connection
         {
             AppDomain result = null;
 
-            applicationName = GetApplicationDomainName(applicationName);
+            applicationName = dotNetPlayerApplicationDictionary.ContainsKey(applicationName.ToUpper()) ? applicationName.ToUpper() : GetApplicationDomainName(applicationName);
 
             if (dotNetPlayerApplicationDictionary.ContainsKey(applicationName))
             {
