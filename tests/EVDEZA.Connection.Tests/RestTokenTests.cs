@@ -45,6 +45,7 @@ namespace EVDEZA.Connection.Tests
             Assert.Equal(3, token.OperationPageIndex);
             Assert.Equal("Shell.exe", token.OperationAssembly);
             Assert.Equal(6699, token.OperationHWND);
+            Assert.Equal(new[] { "7" }, new RestToken(token, true, false).OperationParams);
 
             RestToken remote = new RestToken("http://localhost/App/ROH?operation=Remote*Schema1*MyTable", null);
             Assert.Equal("Remote", remote.OperationCurrentChannel);
@@ -117,6 +118,13 @@ namespace EVDEZA.Connection.Tests
 
             token.ResponseContentCompressed = false;
             Assert.Null(token.GetResponseHeaders("Content-Encoding"));
+
+            RestToken empty = new RestToken("http://localhost/App/ROH", null);
+            RecordingConnection emptyConnection = new RecordingConnection();
+            empty.SetServerConnection(emptyConnection);
+            empty.ResponseContentCompressed = true;
+            empty.FlushResponse();
+            Assert.Empty(emptyConnection.Messages[3]);
         }
 
         [Fact]

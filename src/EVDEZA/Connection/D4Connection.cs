@@ -21,8 +21,8 @@ namespace EVDEZA.Connection
 
         /// <summary>
         /// The read order must match the server's write order: status, headers, content type, then
-        /// content. Any failure is swallowed. The token then gets 404 unless the status was already
-        /// read, and the fields after the failure point stay empty. A null token is ignored.
+        /// content. Any failure is swallowed. The token then gets 404, even when the status was
+        /// already read, and the fields after the failure point stay empty. A null token is ignored.
         /// </summary>
         public void SendMessage(ref RestToken messageToken)
         {
@@ -46,6 +46,7 @@ namespace EVDEZA.Connection
                 }
                 catch (Exception)
                 {
+                    responseStatusCode = 404;
                 }
                 messageToken.ResponseStatusCode = responseStatusCode;
                 messageToken.ResponseContentType = responseContentType;

@@ -579,14 +579,17 @@ namespace EVDEZA.Connection
             this.priroVexActionParamConfig = restToken.PriroVexActionParamConfig;
             this.priroVexActionParamType = restToken.PriroVexActionParamType;
             this.priroVexActionParamName = restToken.PriroVexActionParamName;
-            this.priroVexActionParamAssembly = restToken.PriroVexActionParamAssembly;
+            this.priroVexActionParamClientVersion = restToken.PriroVexActionParamClientVersion;
+            this.clientVersion = restToken.ClientVersion;
+            this.requestHeaders = new Dictionary<string, string>(restToken.requestHeaders);
             this.operationBody = restToken.OperationBody;
             this.operationContentName = restToken.OperationContentName;
             this.operationCurrentChannel = restToken.OperationCurrentChannel;
             this.operationName = restToken.OperationName;
             this.operationPageIndex = restToken.OperationPageIndex;
             this.operationPageIndexUsed = restToken.OperationPageIndexUsed;
-            this.operationParams = new List<string>(restToken.OperationParams);
+            // Init reads the parameters from the request again, so they are copied only without it.
+            this.operationParams = doInit ? new List<string>() : new List<string>(restToken.OperationParams);
             this.operationRequestChannel = restToken.OperationRequestChannel;
             this.operationSessionName = restToken.OperationSessionName;
             this.operationType = restToken.OperationType;
@@ -1365,7 +1368,7 @@ namespace EVDEZA.Connection
 
             // Gestion de la compression gzip
             byte[] contentBytes = this.ResponseContent;
-            if (this.responseContentCompressed)
+            if (this.responseContentCompressed && contentBytes != null)
             {
                 byte[] data = new byte[4096];
                 MemoryStream inFile = new MemoryStream(contentBytes);

@@ -16,7 +16,7 @@ namespace EVDEZA.Connection.IIS
         /// Shared by every request in the app domain; guards the one-time creation of the host.
         /// </summary>
         private static readonly object webLock = new object();
-        private static D4Application dotNetPlayerDomain = null;
+        private static volatile D4Application dotNetPlayerDomain = null;
 
         /// <summary>
         /// To trace the exception
@@ -63,15 +63,18 @@ namespace EVDEZA.Connection.IIS
                                 HostInfos.HostLocation = HostInfos.HostFileLocation + "bin";
                                 System.Diagnostics.Trace.TraceInformation(HostInfos.HostLocation);
 
-                                dotNetPlayerDomain = new D4Application();
-                                dotNetPlayerDomain.ApplicationName = "D4ASP";
+                                // The host is shared only once it is set up, since other requests
+                                // read the field without the lock.
+                                D4Application host = new D4Application();
+                                host.ApplicationName = "D4ASP";
 
                                 // The setting is optional; without the key the host keeps its own
                                 // DefaultApplicationType.
                                 if (ConfigurationSettings.AppSettings.AllKeys.Contains("DefaultApplicationType"))
                                 {
-                                    dotNetPlayerDomain.DefaultApplicationType = (string)ConfigurationSettings.AppSettings["DefaultApplicationType"];
+                                    host.DefaultApplicationType = (string)ConfigurationSettings.AppSettings["DefaultApplicationType"];
                                 }
+                                dotNetPlayerDomain = host;
                             }
                         }
                         catch (Exception ex)
