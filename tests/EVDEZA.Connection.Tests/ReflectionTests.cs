@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using System.Reflection.Emit;
 using EVDEZA.Connection.Reflection;
 using Xunit;
 
@@ -30,6 +32,32 @@ namespace EVDEZA.Connection.Tests
 
             var files = D4Type.FindTypeFromDirectory(D4MatchType.FILENAME, HostInfos.HostFileLocation, "EVDEZA.Connection.Tests.dll", new List<Type> { typeof(IApplicationServerRest) });
             Assert.Equal("EVDEZA.Connection.Tests.dll", Path.GetFileName((string)files[0]));
+
+            // A dynamic assembly in the domain has no file, and files not yet loaded are still scanned.
+            AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("Dynamic"), AssemblyBuilderAccess.Run);
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.Copy(typeof(ReflectionTests).Assembly.Location, Path.Combine(folder, "Copy.dll"));
+            var copies = D4Type.FindTypeFromDirectory(D4MatchType.FILENAME, folder, "Copy.dll", new List<Type> { typeof(IApplicationServerRest) });
+            Assert.Contains(Path.Combine(folder, "Copy.dll"), copies.ToArray());
+        }
+
+        [Fact]
+        public void FindRessourcesInAssembly_WithoutADirectory_LooksBesideTheCaller()
+        {
+            string workingDirectory = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = Path.GetTempPath();
+            try
+            {
+                using (Stream resource = D4Type.FindRessourcesInAssembly("", "xunit.core.dll", "Xunit.Resources.xunit.core.rd.xml"))
+                {
+                    Assert.NotNull(resource);
+                }
+            }
+            finally
+            {
+                Environment.CurrentDirectory = workingDirectory;
+            }
         }
 
         [Fact]

@@ -204,9 +204,8 @@ namespace EVDEZA.Connection.Reflection
         {
             if (assemblyDirectory == "")
             {
-                // The directory is taken from the calling assembly's display name rather than its
-                // file path.
-                assemblyDirectory = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetCallingAssembly().FullName);
+                // The directory is the calling assembly's folder, ending with a separator.
+                assemblyDirectory = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetCallingAssembly().Location) + System.IO.Path.DirectorySeparatorChar;
             }
             // The directory and the name are joined without a separator, so the directory must end
             // with one. Only the empty string triggers the default above; a null directory goes
@@ -403,8 +402,8 @@ namespace EVDEZA.Connection.Reflection
                                 // A file whose name matches an assembly already in the domain
                                 // reuses that assembly instead of loading it again. The comparison
                                 // is on file name only and ignores case, so files with the same
-                                // name in different folders count as one.
-                                if (System.IO.Path.GetFileName(assClone.Location).ToUpper() == System.IO.Path.GetFileName(file).ToUpper())
+                                // name in different folders count as one. Dynamic assemblies have no file.
+                                if (!assClone.IsDynamic && System.IO.Path.GetFileName(assClone.Location).ToUpper() == System.IO.Path.GetFileName(file).ToUpper())
                                 {
                                     assembly = assClone;
                                     break;
