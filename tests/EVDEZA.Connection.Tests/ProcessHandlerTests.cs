@@ -36,6 +36,12 @@ namespace EVDEZA.Connection.Tests
             Assert.Equal(0, handler.ExecuteCmd("sh", "-c \"read a; read b; echo $b-$a\"", new[] { "first", null, "", "second" }));
 
             Assert.Contains("second-first", handler.OutputTrace);
+
+            // A program that reads its input to the end finishes once the lines are written.
+            Thread cat = new Thread(() => handler.ExecuteCmd("cat", "", new[] { "line" }));
+            cat.Start();
+            Assert.True(cat.Join(10000));
+            Assert.Contains("line", handler.OutputTrace);
         }
 
         [Fact]

@@ -195,6 +195,8 @@ namespace EVDEZA.Core.Application.Shell
             {
                 impProc.StandardInput.WriteLine("exit %errorlevel%");
             }
+            // Nothing more is written, so a program that reads its input to the end can finish.
+            impProc.StandardInput.Close();
             try
             {
                 // Any interruption of the wait kills the process tree before the finally block
@@ -225,12 +227,12 @@ namespace EVDEZA.Core.Application.Shell
                 // this instance alive.
                 impProc.ErrorDataReceived -= new DataReceivedEventHandler(impProc_ErrorDataReceived);
                 impProc.OutputDataReceived -= new DataReceivedEventHandler(impProc_OutputDataReceived);
+                // Killing the process, while the field still holds it; one that has ended is only
+                // marked finished.
+                this.Kill();
                 impProc.Close();
                 impProc.Dispose();
                 impProc = null;
-
-                // Killing the process
-                this.Kill();
             }
 
             return functionResult;
