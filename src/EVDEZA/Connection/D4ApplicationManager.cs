@@ -258,7 +258,7 @@ namespace EVDEZA.Connection
                         responseHeader = newToken.GetHeaderResponseDictionaryXml();
                         responseBytes = newToken.ResponseContent;
                         // The length is passed separately so native callers can size their buffer.
-                        responseBytesLenght = responseBytes.Length;
+                        responseBytesLenght = responseBytes == null ? 0 : responseBytes.Length;
                     }
                 }
             }
@@ -293,7 +293,7 @@ namespace EVDEZA.Connection
                     responseStatus = (short)newToken.ResponseStatusCode;
                     responseHeader = newToken.GetHeaderResponseDictionaryXml();
                     responseBytes = newToken.ResponseContent;
-                    responseBytesLenght = responseBytes.Length;
+                    responseBytesLenght = responseBytes == null ? 0 : responseBytes.Length;
                 }
             }
         }
