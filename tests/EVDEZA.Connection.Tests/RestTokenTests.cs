@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
@@ -51,6 +52,17 @@ namespace EVDEZA.Connection.Tests
             Assert.Equal("Remote", remote.OperationCurrentChannel);
             Assert.Equal("Schema1", remote.OperationType);
             Assert.Equal("ROH", new RestToken("http://localhost/App/ROH?x=1", null).OperationType);
+
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("tr-TR");
+            try
+            {
+                Assert.Equal("Schema1", new RestToken("http://localhost/App/ROH?operation=Schema1*MyTable", null).OperationType);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

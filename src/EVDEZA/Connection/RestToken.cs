@@ -1131,8 +1131,8 @@ namespace EVDEZA.Connection
                                     }
                             }
 
-            if (requestBody.ToUpper().Contains("APPLICATIONSERVERURLREQUESTHEADERS") ||
-                url.ToUpper().Contains("APPLICATIONSERVERURLREQUESTHEADERS") || urlArgs.ToUpper().Contains("APPLICATIONSERVERURLREQUESTHEADERS"))
+            if (requestBody.ToUpperInvariant().Contains("APPLICATIONSERVERURLREQUESTHEADERS") ||
+                url.ToUpperInvariant().Contains("APPLICATIONSERVERURLREQUESTHEADERS") || urlArgs.ToUpperInvariant().Contains("APPLICATIONSERVERURLREQUESTHEADERS"))
             {
                 string headerRequestContent = this.GetHeaderRequestDictionaryXml();
                 this.responseContent = System.Text.Encoding.UTF8.GetBytes(headerRequestContent);
@@ -1190,7 +1190,7 @@ namespace EVDEZA.Connection
                             if (query.Length == 2)
                             {
                                 // on vérifie serré les donnée d'entrée ...
-                                string param = query[0].Trim().ToUpper();
+                                string param = query[0].Trim().ToUpperInvariant();
                                 string paramValue = System.Web.HttpUtility.UrlDecode(query[1]);
 
                                 switch (param)
