@@ -480,7 +480,7 @@ namespace EVDEZA.Connection
             // but the folder.
             string assemblyLocation = AppDomain.CurrentDomain.BaseDirectory + "\\" + assemblyName;
             assemblyLocation = SaveAssembly(rawAssemblyPtr, rawAssemblyPtrLength, assemblyLocation);
-            // If saving failed, the empty location is passed on and LoadFrom throws.
+            // If saving failed, the empty location is passed on and the load throws.
             result = LoadAssembly(assemblyLocation, parentHwnd, deleteAssembly, applicationConfig);
 
             // This must be set before the first server lookup, because that lookup fixes which
