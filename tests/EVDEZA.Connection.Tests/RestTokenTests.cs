@@ -170,6 +170,7 @@ namespace EVDEZA.Connection.Tests
 
             Assert.Equal("<HttpHeaders><HttpHeader Name=\"HOST\" Value=\"example.org\" /></HttpHeaders>", Encoding.UTF8.GetString(token.ResponseContent));
             Assert.Equal(string.Empty, token.OperationType);
+            Assert.Empty(new RestToken("http://localhost/App/ApplicationServerUrlRequestHeaders", null).ResponseContent);
         }
     }
 }

@@ -1134,7 +1134,7 @@ namespace EVDEZA.Connection
             if (requestBody.ToUpperInvariant().Contains("APPLICATIONSERVERURLREQUESTHEADERS") ||
                 url.ToUpperInvariant().Contains("APPLICATIONSERVERURLREQUESTHEADERS") || urlArgs.ToUpperInvariant().Contains("APPLICATIONSERVERURLREQUESTHEADERS"))
             {
-                string headerRequestContent = this.GetHeaderRequestDictionaryXml();
+                string headerRequestContent = this.GetHeaderRequestDictionaryXml() ?? string.Empty;
                 this.responseContent = System.Text.Encoding.UTF8.GetBytes(headerRequestContent);
                 return;
             }
