@@ -213,8 +213,7 @@ namespace EVDEZA.Connection
             RestToken token = new RestToken(serviceUrl, serviceBody);
             object app = OpenApplication(token, false);
 
-            // A process registered under the same name has no domain to run in.
-            if (app != null && GetRegisteredSystemDomain(token.OperationAssembly) != null)
+            if (app != null)
             {
                 AppDomain appDomain = GetRegisteredSystemDomain(token.OperationAssembly);
 
@@ -238,7 +237,7 @@ namespace EVDEZA.Connection
                 RestToken token = new RestToken(serviceUrl, serviceBody);
                 object app = OpenApplication(token, true);
 
-                if (app != null && GetRegisteredSystemDomain(token.OperationAssembly) != null)
+                if (app != null)
                 {
                     AppDomain appDomain = GetRegisteredSystemDomain(token.OperationAssembly);
                     // The pipe name is the domain's ApplicationName, the same name passed to the
@@ -359,9 +358,9 @@ namespace EVDEZA.Connection
         }
 
         /// <summary>
-        /// Returns the registered entry when one exists. Otherwise it creates a domain and
-        /// registers a fresh marker object, which is what callers get back as proof of a running
-        /// application.
+        /// Returns the registered entry when one exists, or null when a process holds the name,
+        /// since it has no domain to run in. Otherwise it creates a domain and registers a fresh
+        /// marker object, which is what callers get back as proof of a running application.
         /// </summary>
         private object OpenApplication(RestToken token, bool startServer)
         {
@@ -370,7 +369,11 @@ namespace EVDEZA.Connection
             //check if app wird schon ausgeführt
             result = GetRegisteredApplicationDomain(token.OperationAssembly);
 
-            if (result == null)
+            if (result != null && GetRegisteredSystemDomain(token.OperationAssembly) == null)
+            {
+                result = null;
+            }
+            else if (result == null)
             {
                 ID4Application app = null;
                 AppDomain appDomain = null;     
@@ -823,14 +826,21 @@ namespace EVDEZA.Connection
             return result;
         }
 
+        /// <summary>
+        /// A name registered as given (a path, or a name with dots) is found as it is; otherwise the
+        /// key drops the extension and upper-cases, so "foo.exe" and "FOO" find the same entry.
+        /// </summary>
+        private string GetRegisteredKey(string applicationName)
+        {
+            return dotNetPlayerApplicationDictionary.ContainsKey(applicationName.ToUpper()) ? applicationName.ToUpper() : GetApplicationDomainName(applicationName);
+        }
+
         [ComVisible(false)]
         public object GetRegisteredApplicationDomain(string applicationName)
         {
             object result = null;
 
-            // A name registered as given (a path, or a name with dots) is found as it is; otherwise the
-            // lookup key drops the extension and upper-cases, so "foo.exe" and "FOO" find the same entry.
-            applicationName = dotNetPlayerApplicationDictionary.ContainsKey(applicationName.ToUpper()) ? applicationName.ToUpper() : GetApplicationDomainName(applicationName);
+            applicationName = GetRegisteredKey(applicationName);
 
             if (dotNetPlayerApplicationDictionary.ContainsKey(applicationName))
             {
@@ -845,7 +855,7 @@ namespace EVDEZA.Connection
         {
             Thread result = null;
 
-            applicationName = dotNetPlayerApplicationDictionary.ContainsKey(applicationName.ToUpper()) ? applicationName.ToUpper() : GetApplicationDomainName(applicationName);
+            applicationName = GetRegisteredKey(applicationName);
 
             if (dotNetPlayerApplicationDictionary.ContainsKey(applicationName))
             {
@@ -860,7 +870,7 @@ namespace EVDEZA.Connection
         {
             AppDomain result = null;
 
-            applicationName = dotNetPlayerApplicationDictionary.ContainsKey(applicationName.ToUpper()) ? applicationName.ToUpper() : GetApplicationDomainName(applicationName);
+            applicationName = GetRegisteredKey(applicationName);
 
             if (dotNetPlayerApplicationDictionary.ContainsKey(applicationName))
             {
