@@ -228,7 +228,7 @@ namespace EVDEZA.Connection.Reflection
         {
             System.Type outType = null;
 
-            bool bFinded = false;
+            bool searchShortName = false;
             // A name containing a dot is tried first as a qualified name. On failure, or if
             // nothing is found, the last segment is searched among all public types in the host
             // directory, so "A.B.Foo" can resolve to any type named Foo.
@@ -240,15 +240,15 @@ namespace EVDEZA.Connection.Reflection
                 }
                 catch (System.Exception ex)
                 {
-                    bFinded = true;
+                    searchShortName = true;
                 }
             }
             else
             {
-                bFinded = true;
+                searchShortName = true;
             }
 
-            if (bFinded || outType == null)
+            if (searchShortName || outType == null)
             {
                 string[] lTabStrName = typeName.Split('.');
                 typeName = lTabStrName[lTabStrName.Length - 1];
@@ -339,7 +339,7 @@ namespace EVDEZA.Connection.Reflection
         {
             Type[] lTabTypes;
 
-            ArrayList J = new ArrayList();                              // this arraylist will contain all the result we return
+            ArrayList result = new ArrayList();                         // this arraylist will contain all the result we return
             ArrayList fileNames = new ArrayList();
             // This value is never read again.
             Assembly lAssemblyCalling = Assembly.GetCallingAssembly();
@@ -397,15 +397,15 @@ namespace EVDEZA.Connection.Reflection
                         file = (string)fileName;
                         try
                         {
-                            foreach (Assembly assClone in assemblyArray)
+                            foreach (Assembly domainAssembly in assemblyArray)
                             {
                                 // A file whose name matches an assembly already in the domain
                                 // reuses that assembly instead of loading it again. The comparison
                                 // is on file name only and ignores case, so files with the same
                                 // name in different folders count as one. Dynamic assemblies have no file.
-                                if (!assClone.IsDynamic && System.IO.Path.GetFileName(assClone.Location).ToUpper() == System.IO.Path.GetFileName(file).ToUpper())
+                                if (!domainAssembly.IsDynamic && System.IO.Path.GetFileName(domainAssembly.Location).ToUpper() == System.IO.Path.GetFileName(file).ToUpper())
                                 {
-                                    assembly = assClone;
+                                    assembly = domainAssembly;
                                     break;
                                 }
                             }
@@ -447,7 +447,7 @@ namespace EVDEZA.Connection.Reflection
 
                     if (lTabTypes != null)
                     {
-                        foreach (Type T in lTabTypes)
+                        foreach (Type type in lTabTypes)
                         {
                             foreach (Type interfaceToMatch in interfaceList)
                             {
@@ -457,11 +457,11 @@ namespace EVDEZA.Connection.Reflection
                                     // it, or implements an interface with the same simple name.
                                     // The interface test compares names only, so an unrelated
                                     // interface sharing that name also matches.
-                                    if (T == interfaceToMatch || T.IsSubclassOf(interfaceToMatch) || T.GetInterface(interfaceToMatch.Name) != null)
+                                    if (type == interfaceToMatch || type.IsSubclassOf(interfaceToMatch) || type.GetInterface(interfaceToMatch.Name) != null)
                                     {
                                         // Only concrete public types are kept; abstract classes
                                         // and interfaces are skipped even when they match.
-                                        if (!T.IsAbstract && T.IsPublic)
+                                        if (!type.IsAbstract && type.IsPublic)
                                         {
                                             if (matchType == D4MatchType.FILENAME)
                                             {
@@ -470,9 +470,9 @@ namespace EVDEZA.Connection.Reflection
                                                 // Assemblies taken from the current domain leave the
                                                 // path empty, and that empty path is recorded the
                                                 // first time one of them matches.
-                                                if (J.IndexOf(file, 0) == -1)
+                                                if (result.IndexOf(file, 0) == -1)
                                                 {
-                                                    J.Add(file);
+                                                    result.Add(file);
                                                 }
                                                 // In FILENAME mode one matching type is enough to
                                                 // record the file, so the remaining requested types
@@ -485,9 +485,9 @@ namespace EVDEZA.Connection.Reflection
                                                 // The same type can be reached twice, once through
                                                 // its file and once through the list of loaded
                                                 // assemblies; this check keeps it once.
-                                                if (!J.Contains(T))
+                                                if (!result.Contains(type))
                                                 {
-                                                    J.Add(T);
+                                                    result.Add(type);
                                                 }
                                             }
                                         }
@@ -507,14 +507,14 @@ namespace EVDEZA.Connection.Reflection
             // first entry gets a derived or implementing type rather than the base.
             foreach (System.Type lType in interfaceList)
             {
-                if (J.Contains(lType))
+                if (result.Contains(lType))
                 {
-                    int index = J.IndexOf(lType);
-                    J.RemoveAt(index);
-                    J.Add(lType);
+                    int index = result.IndexOf(lType);
+                    result.RemoveAt(index);
+                    result.Add(lType);
                 }
             }
-            return J;
+            return result;
         }
 
         #endregion
