@@ -795,8 +795,6 @@ namespace EVDEZA.Connection
 
         public string ConvertToXmlMessage(Encoding xmlEncoding)
         {
-            string xmlMessage = String.Empty;
-
             // Création d'un buffer XML pour exploiter le RestToken
             StringWriter stringWriter = new StringWriter();
             XmlWriterSettings xmlSettings = new XmlWriterSettings();
@@ -838,20 +836,20 @@ namespace EVDEZA.Connection
 
             string xmlRequestBody = "operation=" + HttpUtility.UrlPathEncode(this.OperationType + "*" + this.OperationName);
             int paramIndex = 0;
-            string dddd = "&";
+            string paramSeparator = "&";
 
             if (this.OperationParams.Length > 0)
             {
                 foreach (string param in this.OperationParams)
                 {
-                    xmlRequestBody += dddd + "dddd" + paramIndex + "=" + HttpUtility.UrlEncode(param);
+                    xmlRequestBody += paramSeparator + "dddd" + paramIndex + "=" + HttpUtility.UrlEncode(param);
                     paramIndex++;
                 }
             }
             
             if(this.OperationPageIndexUsed)
             {
-                xmlRequestBody += dddd + "page=" + OperationPageIndex;
+                xmlRequestBody += paramSeparator + "page=" + OperationPageIndex;
             }
 
             xmlRequestBody = "request=" + HttpUtility.UrlEncode(xmlRequestBody);
@@ -862,8 +860,7 @@ namespace EVDEZA.Connection
             xmlWriter.WriteEndElement();
             xmlWriter.Flush();
             xmlWriter.Close();
-            xmlMessage = stringWriter.ToString();
-            return xmlMessage;
+            return stringWriter.ToString();
         }
 
         private void Init(string priroVexXmlMessage, bool convertRequestToUnicode)
@@ -1070,8 +1067,7 @@ namespace EVDEZA.Connection
                 parts = new string[parts.Length - 1];
                 for (int partIndex = 0; partIndex < parts.Length; partIndex++)
                 {
-                    string currentPart = tempParts[partIndex];
-                    parts[partIndex] = currentPart;
+                    parts[partIndex] = tempParts[partIndex];
                 }
             }
 
@@ -1373,16 +1369,16 @@ namespace EVDEZA.Connection
                 byte[] data = new byte[4096];
                 MemoryStream inFile = new MemoryStream(contentBytes);
                 MemoryStream outFile = new MemoryStream();
-                System.IO.Compression.GZipStream Compress =
+                System.IO.Compression.GZipStream compress =
                   new System.IO.Compression.GZipStream(outFile,
                   System.IO.Compression.CompressionMode.Compress);
                 int count = 0;
                 while ((count = inFile.Read(data, 0, data.Length)) != 0)
                 {
-                    Compress.Write(data, 0, count);
+                    compress.Write(data, 0, count);
                 }
-                Compress.Flush();
-                Compress.Close();
+                compress.Flush();
+                compress.Close();
                 contentBytes = outFile.ToArray();
             }
 
@@ -1463,7 +1459,6 @@ namespace EVDEZA.Connection
 
         private string GetActionParamXml(Encoding actionparamXmlEncoding)
         {
-            string actionParamXml = String.Empty;
             StringWriter stringWriter = new StringWriter();
             XmlWriterSettings xmlSettings = new XmlWriterSettings();
             xmlSettings.ConformanceLevel = ConformanceLevel.Document;
@@ -1481,8 +1476,7 @@ namespace EVDEZA.Connection
             xmlWriter.WriteEndElement();
             xmlWriter.Flush();
             xmlWriter.Close();
-            actionParamXml = stringWriter.ToString();
-            return actionParamXml;
+            return stringWriter.ToString();
         }
 
         private void AppliActionParam(string actionParamXml)
@@ -1544,10 +1538,8 @@ namespace EVDEZA.Connection
 
         private string DecodeUnicodeRepresentationOnePass(string source)
         {
-            string toDecode = source;
             byte[] unicodeBytes = Encoding.Default.GetBytes(source);
-            toDecode = Encoding.UTF8.GetString(unicodeBytes);
-            return toDecode;
+            return Encoding.UTF8.GetString(unicodeBytes);
         }
 
         private string DecodeUnicodeRepresentationAutoPass(string source)
@@ -1615,9 +1607,7 @@ namespace EVDEZA.Connection
 
         public string GetHeaderRequestDictionaryXml()
         {
-            string headerRequestContent = null;
-            headerRequestContent = GetHeaderDictionaryXml(this.requestHeaders);
-            return headerRequestContent;
+            return GetHeaderDictionaryXml(this.requestHeaders);
         }
 
         public string GetHeaderResponseDictionaryXml()
