@@ -248,16 +248,12 @@ namespace EVDEZA.Connection
         /// </summary>
         public unsafe string CreateString(void* unsafeString)
         {
-            string result = string.Empty;
-            result = D4ApplicationManager.CreateString(unsafeString, UnicodeMode);
-            return result; 
+            return D4ApplicationManager.CreateString(unsafeString, UnicodeMode);
         }
 
         public unsafe void* CreateTCharString(string value, bool isUnicode)
         {
-            void* result = null;
-            result = D4ApplicationManager.CreateTCharString(value, isUnicode);
-            return result;
+            return D4ApplicationManager.CreateTCharString(value, isUnicode);
         }
 
 
@@ -378,21 +374,18 @@ namespace EVDEZA.Connection
             {
                 IntPtr contentIntPtr = new IntPtr(contentPtr);
                 Marshal.FreeHGlobal(contentIntPtr);
-                contentIntPtr = IntPtr.Zero;
             }
 
             if (contentTypePtr != null)
             {
                 IntPtr contentTypeIntPtr = new IntPtr(contentTypePtr);
                 Marshal.FreeCoTaskMem(contentTypeIntPtr);
-                contentTypeIntPtr = IntPtr.Zero;
             }
 
             if (responseXmlHeadersPtr != null)
             {
                 IntPtr responseXmlHeadersIntPtr = new IntPtr(responseXmlHeadersPtr);
                 Marshal.FreeCoTaskMem(responseXmlHeadersIntPtr);
-                responseXmlHeadersIntPtr = IntPtr.Zero;
             }
         }
 
@@ -571,7 +564,7 @@ namespace EVDEZA.Connection
             {
                 // Assumes Main takes a string array. A parameterless Main makes Invoke throw
                 // because the parameter count differs.
-                loadedAssembly.EntryPoint.Invoke(null, new object[] { (string[])args });
+                loadedAssembly.EntryPoint.Invoke(null, new object[] { args });
             }
         }
         private System.Threading.Thread startThread;

@@ -306,40 +306,33 @@ namespace EVDEZA.Connection
             AppDomainSetup setup = null;
             string assemblyPath = GetAssemblyPath(token.OperationAssembly);
 
-            try
+            if (Directory.Exists(assemblyPath))
             {
-                if (Directory.Exists(assemblyPath))
-                {
-                    Directory.Delete(assemblyPath, true);
-                }
-                Directory.CreateDirectory(assemblyPath);
-                // The wiped folder no longer holds what was installed there.
-                installedAssembly.Remove(token.OperationAssembly);
-
-                //save file
-                if (!installedAssembly.ContainsKey(token.OperationAssembly) && installAssemblyCallBack != null)
-                {
-                    // This side never frees the CoTaskMem string passed here.
-                    installAssemblyCallBack(CreateTCharString(token.OperationAssembly, UnicodeMode));
-                }
-
-                //create the app domain
-                setup = new AppDomainSetup();
-                setup.ApplicationName = GetApplicationDomainName(token.OperationAssembly);
-                setup.ApplicationBase = GetAssemblyPath(token.OperationAssembly);
-                setup.PrivateBinPath = GetAssemblyPath(token.OperationAssembly);
-                setup.PrivateBinPathProbe = GetAssemblyPath(token.OperationAssembly);
-                // Without shadow copying, assemblies load and lock files directly from the Apps
-                // folder.
-                setup.ShadowCopyFiles = "false"; //set to true on demand
-                setup.ShadowCopyDirectories = GetAssemblyPath(token.OperationAssembly);
-                setup.CachePath = GetShadowPath(token.OperationAssembly);
-                setup.ConfigurationFile = GetConfigFileName(token.OperationAssembly);
+                Directory.Delete(assemblyPath, true);
             }
-            catch (Exception)
+            Directory.CreateDirectory(assemblyPath);
+            // The wiped folder no longer holds what was installed there.
+            installedAssembly.Remove(token.OperationAssembly);
+
+            //save file
+            if (!installedAssembly.ContainsKey(token.OperationAssembly) && installAssemblyCallBack != null)
             {
-                throw;
+                // This side never frees the CoTaskMem string passed here.
+                installAssemblyCallBack(CreateTCharString(token.OperationAssembly, UnicodeMode));
             }
+
+            //create the app domain
+            setup = new AppDomainSetup();
+            setup.ApplicationName = GetApplicationDomainName(token.OperationAssembly);
+            setup.ApplicationBase = GetAssemblyPath(token.OperationAssembly);
+            setup.PrivateBinPath = GetAssemblyPath(token.OperationAssembly);
+            setup.PrivateBinPathProbe = GetAssemblyPath(token.OperationAssembly);
+            // Without shadow copying, assemblies load and lock files directly from the Apps
+            // folder.
+            setup.ShadowCopyFiles = "false"; //set to true on demand
+            setup.ShadowCopyDirectories = GetAssemblyPath(token.OperationAssembly);
+            setup.CachePath = GetShadowPath(token.OperationAssembly);
+            setup.ConfigurationFile = GetConfigFileName(token.OperationAssembly);
 
             return setup;
         }
@@ -454,9 +447,7 @@ namespace EVDEZA.Connection
         [ComVisible(false)]
         public unsafe string CreateString(void* unsafeString)
         {
-            string result = string.Empty;
-            result = CreateString(unsafeString, UnicodeMode);
-            return result;
+            return CreateString(unsafeString, UnicodeMode);
         }
 
         /// <summary>
@@ -472,7 +463,6 @@ namespace EVDEZA.Connection
             string applicationConfig = CreateString(applicationConfigPrt);
 
             string assemblyFileName = string.Empty;
-            string applicationName = string.Empty;
             string localPathName = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
 
             string sharedShadowPath = localPathName + "\\Shadow";
@@ -818,12 +808,9 @@ namespace EVDEZA.Connection
         [ComVisible(false)]
         public unsafe ID4Application GetRegisteredApplicationDomain(void* applicationNamePtr)
         {
-            ID4Application result = null;
             string applicationName = CreateString(applicationNamePtr).ToUpper();
 
-            result = (ID4Application)GetRegisteredApplicationDomain(applicationName);
-
-            return result;
+            return (ID4Application)GetRegisteredApplicationDomain(applicationName);
         }
 
         /// <summary>
