@@ -35,8 +35,7 @@ namespace SylaRio.NamedPipes
             CheckIfDisposed();
             // Reports failure through the result instead of throwing. Handle is written through
             // the out argument.
-            bool result = NamedPipeWrapper.TryConnectToPipe(Name, Server, out Handle);
-            return result;
+            return NamedPipeWrapper.TryConnectToPipe(Name, Server, out Handle);
         }
         ~ClientPipeConnection()
         {

@@ -36,7 +36,7 @@ namespace SylaRio.NamedPipes {
 			Handle.State = (InterProcessConnectionState) handleState;
 			// The stored name gets the local pipe prefix: for example, "abc" becomes \\.\pipe\abc.
 			// The other constructors store the name as given.
-			Name = name = @"\\.\pipe\" + name;
+			Name = @"\\.\pipe\" + name;
 		}
 
 		public ServerPipeConnection(string name, uint outBuffer, uint inBuffer, int maxReadBytes) {

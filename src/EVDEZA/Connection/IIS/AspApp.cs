@@ -72,7 +72,7 @@ namespace EVDEZA.Connection.IIS
                                 // DefaultApplicationType.
                                 if (ConfigurationSettings.AppSettings.AllKeys.Contains("DefaultApplicationType"))
                                 {
-                                    host.DefaultApplicationType = (string)ConfigurationSettings.AppSettings["DefaultApplicationType"];
+                                    host.DefaultApplicationType = ConfigurationSettings.AppSettings["DefaultApplicationType"];
                                 }
                                 dotNetPlayerDomain = host;
                             }

@@ -428,7 +428,6 @@ namespace EVDEZA.Core.Application.Shell
             // e.Data is null at the end of the stream, which appends just an empty line.
             outputTrace += e.Data + System.Environment.NewLine;
             allOutputTrace += e.Data + System.Environment.NewLine;
-            string traceInfo = e.Data;
         }
 
 
@@ -446,7 +445,6 @@ namespace EVDEZA.Core.Application.Shell
             // Same handling as the output handler; a null e.Data adds an empty line.
             errorTrace += e.Data + System.Environment.NewLine;
             allErrorTrace += e.Data + System.Environment.NewLine;
-            string traceInfo = e.Data;
         }
 
         #endregion
