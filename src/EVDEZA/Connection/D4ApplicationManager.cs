@@ -315,7 +315,7 @@ namespace EVDEZA.Connection
             installedAssembly.Remove(token.OperationAssembly);
 
             //save file
-            if (!installedAssembly.ContainsKey(token.OperationAssembly) && installAssemblyCallBack != null)
+            if (installAssemblyCallBack != null)
             {
                 // This side never frees the CoTaskMem string passed here.
                 installAssemblyCallBack(CreateTCharString(token.OperationAssembly, UnicodeMode));
